@@ -393,11 +393,10 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
         {
             StartIndex = request.StartIndex;
             int pageIndex = request.StartIndex / PageSize;
-            // Only the second argument of Range affects the result, so this equals (Count +
-            // StartIndex - 1) / PageSize + 1. For example, StartIndex 25, Count 10 and PageSize 20
-            // give pageIndex 1 and pagesToLoad 2, so pages 1 and 2 are read from the cache or
-            // fetched.
-            int pagesToLoad = Enumerable.Range(request.StartIndex / PageSize + 1, (request.Count + request.StartIndex - 1) / PageSize + 1).Count();
+            // The pages from pageIndex through the page of the last requested row. For example,
+            // StartIndex 25, Count 10 and PageSize 20 give pageIndex 1 and pagesToLoad 1, so only
+            // page 1 is read from the cache or fetched.
+            int pagesToLoad = (request.StartIndex + request.Count - 1) / PageSize - pageIndex + 1;
             var items = new List<TInput>();
             for (var i = 0; i < pagesToLoad; ++i)
             {
@@ -535,12 +534,13 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
         }
     }
 
-    private void DeselectAll()
+    private async Task DeselectAll()
     {
-        // Both lists are cleared in place, so a parent holding the same list instance sees it
-        // empty.
+        // Both lists are cleared in place, and the parent is told as it is of a pick.
         LocalSelected.Clear();
         SelectedOptions.Clear();
+        if (SelectedOptionsChanged.HasDelegate)
+            await SelectedOptionsChanged.InvokeAsync(SelectedOptions);
     }
 
     #endregion
