@@ -536,7 +536,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
 
     private async Task DeselectAll()
     {
-        // Both lists are cleared in place, and the parent is told as it is of a pick.
+        // Both lists are cleared in place, and SelectedOptionsChanged is raised as ValueChanged does.
         LocalSelected.Clear();
         SelectedOptions.Clear();
         if (SelectedOptionsChanged.HasDelegate)

@@ -62,7 +62,7 @@ public class SearchableMultiDropdownTests : BunitContext
             more?.Invoke(p);
         });
 
-    // Tells the server list's Virtualize that its top spacer is in view, as a scroll does.
+    // Tells the server list's Virtualize that its top spacer, row * 30 px high, is in view, as a scroll does.
     private void ScrollTo(IRenderedComponent<SearchableMultiDropdown<Item, int>> cut, int row)
     {
         var reference = JSInterop.Invocations["Blazor._internal.Virtualize.init"].Last().Arguments[0];
