@@ -16,7 +16,6 @@ const { buttonClickEvent, clickOutsideHandler } = await import("../src/wwwroot/S
 
 const calls = [];
 window.DotNetHelper.setDotNetHelper({ invokeMethodAsync: name => calls.push(name) }, "a");
-window.DotNetHelper.setDotNetHelper({ invokeMethodAsync: name => calls.push("b:" + name) }, "b");
 const click = id => document.getElementById(id).click();
 
 test("a click on the button toggles its dropdown, but not on a clear-selection element", () => {
