@@ -134,9 +134,11 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
             builder.AddAttribute(12, "class", "selected-Items-preview");
             foreach (var option in SelectedOptions)
             {
-                // Every entry in SelectedOptions must have an item in LocalSelected whose output
-                // matches it. Otherwise First throws InvalidOperationException.
-                var inputItem = LocalSelected.First(x => OutputSelector(x).Equals(option));
+                // An entry of SelectedOptions gets a chip only when LocalSelected has an item whose
+                // output matches it through OutputEquality.
+                var index = LocalSelected.FindIndex(x => OutputEquality(OutputSelector(x), option));
+                if (index < 0) continue;
+                var inputItem = LocalSelected[index];
                 builder.OpenElement(13, "button");
                 builder.AddAttribute(14, "type", "button");
                 builder.AddAttribute(15, "class", "btn btn-primary selected-item");
@@ -366,7 +368,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
                 _cache.Clear();
                 await virtualizeRef.RefreshDataAsync();
             }
-        } else if (SelectedOptions.Except(LocalSelected.Select(OutputSelector)).Count() > 0)
+        } else if (SelectedOptions.Any(option => !LocalSelected.Any(x => OutputEquality(OutputSelector(x), option))))
         {
             await LoadSelectedData();
             if (SearchValue.Length >= MinCharacterCount)
@@ -392,6 +394,9 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
         try
         {
             StartIndex = request.StartIndex;
+            // Pages go to the cache that was current when this load began, so a page fetched for
+            // an older search text never lands in the cache of a newer one.
+            var cache = _cache;
             int pageIndex = request.StartIndex / PageSize;
             // The pages from pageIndex through the page of the last requested row. For example,
             // StartIndex 25, Count 10 and PageSize 20 give pageIndex 1 and pagesToLoad 1, so only
@@ -401,7 +406,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
             for (var i = 0; i < pagesToLoad; ++i)
             {
                 var currentPageIndex = pageIndex + i;
-                if (!_cache.TryGetValue(currentPageIndex, out var cachedPage))
+                if (!cache.TryGetValue(currentPageIndex, out var cachedPage))
                 {
                     // Text shorter than MinCharacterCount is sent as an empty search. The offset
                     // is the page number times PageSize, so page 2 with size 20 starts at 40.
@@ -412,7 +417,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
                         // Each returned item is rebuilt as TInput by re-parsing its string form
                         // with Newtonsoft.Json.
                         cachedPage = result.Data.Items?.Select(x => JsonConvert.DeserializeObject<TInput>(x.ToString())).ToList() ?? new List<TInput>();
-                        _cache[currentPageIndex] = cachedPage;
+                        cache[currentPageIndex] = cachedPage;
                     }
                     else
                     {
@@ -491,13 +496,15 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
             // The timer fires once, 500 ms after the last keystroke, because the period is
             // Timeout.Infinite. Its callback runs off the renderer's context, so the refresh and
             // StateHasChanged go through InvokeAsync. A new cache is created so pages from the
-            // previous search text are not reused.
-            _debounceTimer = new Timer(async _ =>
+            // previous search text are not reused. The callback disposes its own timer, not a newer
+            // one that a keystroke made while it was loading.
+            Timer timer = null;
+            _debounceTimer = timer = new Timer(async _ =>
             {
                 this._cache = new Dictionary<int, List<TInput>>();
                 await InvokeAsync(virtualizeRef.RefreshDataAsync);
                 await InvokeAsync(StateHasChanged);
-                _debounceTimer.Dispose();
+                timer.Dispose();
             }, null, 500, Timeout.Infinite);
             previousIsEmpty = false;
         }
@@ -572,10 +579,14 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
 
     async ValueTask IAsyncDisposable.DisposeAsync()
     {
+        // A pending search is cancelled and the script's reference to this instance is released.
+        _debounceTimer?.Dispose();
+        dotNetHelper?.Dispose();
         // If no module was imported, no handlers were attached, so there is nothing to detach.
         if (module == null) return;
         await module.InvokeVoidAsync("buttonClickEvent", this.DropdownButton, SelectIdentifier, true);
         await module.InvokeVoidAsync("clickOutsideHandler", this.DropdownMenu, SelectIdentifier, true);
+        await module.DisposeAsync();
     }
 
 

@@ -2,6 +2,7 @@ using Bunit;
 using LorreRio.MultiSelectComponent.Dtos;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
+using Microsoft.JSInterop;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -19,7 +20,7 @@ public class SearchableMultiDropdownTests : BunitContext
     private readonly List<(UiMessageLevelEnumDto Level, string Message, string Detail)> messages = new();
     private readonly BunitJSModuleInterop module;
     private bool failSearch, failLoad;
-    private TaskCompletionSource pendingPastRow400;
+    private TaskCompletionSource pendingPastRow400, pendingSearch;
 
     public SearchableMultiDropdownTests()
     {
@@ -32,6 +33,7 @@ public class SearchableMultiDropdownTests : BunitContext
     {
         searches.Add((search, size, offset));
         if (offset >= 400 && pendingPastRow400 != null) await pendingPastRow400.Task;
+        if (search != "" && pendingSearch != null) await pendingSearch.Task;
         if (failSearch) return new CommonApiResponse<SearchableDropDownDto> { ErrorMessage = "Search failed" };
         var found = records.Where(x => x.Name.Contains(search)).ToList();
         var items = found.Skip(offset).Take(size).Select(x => (object)JsonConvert.SerializeObject(x)).ToList();
@@ -141,6 +143,25 @@ public class SearchableMultiDropdownTests : BunitContext
         // One reload of the first 106 rows is six pages.
         Assert.Equal(6, searches.Skip(searched).Count(x => x.Search == ""));
         Assert.Equal("Showing 1 To 106 | From 1000", Label(cut));
+
+        // Text typed while the previous search is still loading is searched too.
+        pendingSearch = new TaskCompletionSource();
+        cut.Find("input[type=search]").Input("e 10");
+        Assert.True(SpinWait.SpinUntil(() => searches.Count > searched + 6, 3000));
+        Assert.Equal("e 10", searches.Last().Search);
+        cut.Find("input[type=search]").Input("e 11");
+        cut.InvokeAsync(pendingSearch.SetResult);
+        cut.WaitForAssertion(() => Assert.Equal("Showing 1 To 11 | From 11", Label(cut)), TimeSpan.FromSeconds(3));
+
+        // A page that arrives for the old text after the new search began is not kept for the new one.
+        pendingSearch = new TaskCompletionSource();
+        searched = searches.Count;
+        cut.Find("input[type=search]").Input("e 10");
+        Assert.True(SpinWait.SpinUntil(() => searches.Count > searched, 3000));
+        cut.Find("input[type=search]").Input("e 11");
+        Thread.Sleep(700);
+        cut.InvokeAsync(pendingSearch.SetResult);
+        cut.WaitForAssertion(() => Assert.Equal("Showing 1 To 11 | From 11", Label(cut)), TimeSpan.FromSeconds(3));
     }
 
     [Fact]
@@ -196,6 +217,10 @@ public class SearchableMultiDropdownTests : BunitContext
 
         cut.Render(p => p.Add(x => x.SelectedOptions, [3, 5, 7]));
         Assert.Equal([3, 5, 7], loads.Last());
+        Assert.Equal(["Name 3", "Name 5", "Name 7"], Chips(cut));
+
+        // An output that the data source has no item for gets no chip.
+        cut.Render(p => p.Add(x => x.SelectedOptions, [3, 5, 7, 2000]));
         Assert.Equal(["Name 3", "Name 5", "Name 7"], Chips(cut));
 
         cut.Find("input[type=search]").Input("e 10");
@@ -254,9 +279,14 @@ public class SearchableMultiDropdownTests : BunitContext
         Assert.DoesNotContain("show", cut.Find("ul.dropdown-menu").ClassList);
         Assert.Equal(true, module.Invocations["clickOutsideHandler"].Last().Arguments[2]);
 
+        cut.Find("input[type=search]").Input("e 10");
         await DisposeComponentsAsync();
         Assert.Equal([false, true], module.Invocations["buttonClickEvent"].Select(x => x.Arguments[2]));
         Assert.Equal(3, module.Invocations["clickOutsideHandler"].Count);
+        var helper = (DotNetObjectReference<SearchableMultiDropdown<Item, int>>)JSInterop.Invocations["DotNetHelper.setDotNetHelper"].Single().Arguments[0];
+        Assert.Throws<ObjectDisposedException>(() => helper.Value);
+        await Task.Delay(700);
+        Assert.DoesNotContain(searches, x => x.Search == "e 10");
     }
 
     private class BracketLocalizer : IStringLocalizer
