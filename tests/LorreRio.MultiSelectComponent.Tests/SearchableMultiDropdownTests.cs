@@ -146,8 +146,9 @@ public class SearchableMultiDropdownTests : BunitContext
 
         // Text typed while the previous search is still loading is searched too.
         pendingSearch = new TaskCompletionSource();
+        searched = searches.Count;
         cut.Find("input[type=search]").Input("e 10");
-        Assert.True(SpinWait.SpinUntil(() => searches.Count > searched + 6, 3000));
+        Assert.True(SpinWait.SpinUntil(() => searches.Count > searched, 3000));
         Assert.Equal("e 10", searches.Last().Search);
         cut.Find("input[type=search]").Input("e 11");
         cut.InvokeAsync(pendingSearch.SetResult);
