@@ -376,7 +376,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
                 SearchValue = string.Empty;
                 _cache.Clear();
                 await virtualizeRef.RefreshDataAsync();
-            };
+            }
         }
     }
 
@@ -430,7 +430,6 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
                     }
                 }
                 items.AddRange(cachedPage);
-                cachedPage = null;
             }
             // The items start at the first row of page pageIndex, so this skips to the requested
             // row. With StartIndex 25 and PageSize 20 it skips 5 and takes request.Count.
@@ -457,7 +456,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
         var checkLimitReached = MaxSelectionCount > 0 && SelectedOptions.Count >= MaxSelectionCount;
         Dictionary<string, object> dictionary = [];
         if (isChecked) dictionary.Add("checked", "");
-        if (!isChecked & checkLimitReached) dictionary.Add("disabled", "");
+        if (!isChecked && checkLimitReached) dictionary.Add("disabled", "");
         return dictionary;
     }
 
