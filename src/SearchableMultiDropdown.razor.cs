@@ -224,7 +224,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
         builder.AddElementReferenceCapture(67, element => SearchBox = element);
         builder.CloseElement();
         builder.OpenElement(68, "div");
-        builder.AddAttribute(69, "class", "d-flex d-flex justify-content-between");
+        builder.AddAttribute(69, "class", "d-flex justify-content-between");
         builder.OpenElement(70, "label");
         // The range is 1-based: StartIndex 40 with Count 20 shows 41 to 60.
         builder.AddContent(71, $"{GetDisplayString("Showing")} {StartIndex + 1} {GetDisplayString("To")} {StartIndex + Count}");
