@@ -287,7 +287,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
             itemBuilder.AddAttribute(103, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ValueChanged(item.Item)));
             // This adds "checked" and "disabled" only when they apply, because either attribute
             // being present changes the box even with an empty value.
-            itemBuilder.AddMultipleAttributes(104, IsElementCheckedAttribute(item.Item));
+            itemBuilder.AddMultipleAttributes(104, CheckboxStateAttributes(item.Item));
             itemBuilder.AddAttribute(105, "id", item.Identifier);
             itemBuilder.CloseElement();
             itemBuilder.OpenElement(106, "label");
@@ -324,7 +324,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
 
     #endregion
 
-    #region Daemon
+    #region Lifecycle and Data
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         if (firstRender)
@@ -448,7 +448,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
 
     }
 
-    private Dictionary<string, object> IsElementCheckedAttribute(TInput item)
+    private Dictionary<string, object> CheckboxStateAttributes(TInput item)
     {
         var isChecked = SelectedOptions.Contains(OutputSelector(item), EqualityComparer<TOutput>.Create(OutputEquality));
         // A MaxSelectionCount of zero or less means there is no cap. Once the cap is reached, only
@@ -591,7 +591,7 @@ public class SearchableMultiDropdown<TInput, TOutput> : ComponentBase, IAsyncDis
 
     #endregion
 
-    #region Helper Structs
+    #region Helper Classes
 
     /// <summary>
     /// This pairs an item with a Guid used as its render key and as the checkbox id that the
